@@ -200,9 +200,9 @@ namespace LibEWFWrapper
             StringBuilder value,
             [In]uint value_size);
 
-        public static uint FLAG_READ = (uint)(1);
-        public static uint FLAG_WRITE = (uint)(1) << 1;
-        public static uint FLAG_RESUME = (uint)(1) << 4;
+        public static uint FLAG_READ = 1;
+        public static uint FLAG_WRITE = 1 << 1;
+        public static uint FLAG_RESUME = 1 << 4;
 
         public static int LIBEWF_DEFAULT_SEGMENT_FILE_SIZE = 1572864000;
         public static byte LIBEWF_FLAG_COMPRESS_EMPTY_BLOCK = 0x01;
@@ -242,8 +242,8 @@ namespace LibEWFWrapper
         public static string GetHeaderValue(IntPtr handle, string identifier)
         {
             UInt16 valueSize = 32767;
-            StringBuilder sbValue = new StringBuilder((int)valueSize);
-            GetHeaderValue(handle, identifier, sbValue, (uint)valueSize);
+            StringBuilder sbValue = new StringBuilder(valueSize);
+            GetHeaderValue(handle, identifier, sbValue, valueSize);
             return sbValue.ToString();
         }
 
