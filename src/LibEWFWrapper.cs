@@ -102,8 +102,7 @@ namespace LibEWFWrapper
             int numRead = -1;
             fixed (byte* cursor = buffer)
             {
-                IntPtr ptr = new IntPtr(cursor);
-                numRead = ReadBuffer(handle, ptr, bufferSize);
+                numRead = ReadBuffer(handle, new IntPtr(cursor), bufferSize);
             }
             return numRead;
         }
@@ -231,8 +230,7 @@ namespace LibEWFWrapper
             int numRead = -1;
             fixed (byte* cursor = buffer)
             {
-                IntPtr ptr = new IntPtr(cursor);
-                numRead = ReadRawBuffer(handle, ptr, bufferSize, ref isCompressed, ref chunkCrc, ref readCrc);
+                numRead = ReadRawBuffer(handle, new IntPtr(cursor), bufferSize, ref isCompressed, ref chunkCrc, ref readCrc);
             }
             return numRead;
         }
